@@ -1,4 +1,3 @@
-using SharedMemory;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
@@ -8,8 +7,6 @@ using System.Xml.Schema;
 using System;
 
 using static WPS_DLL.WpsDll;
-using static CPDC_Setting.CPPetSetting_ST;
-using static WPS_DLL.StringExtension;
 using System.IO.Compression;
 using System.Security.Policy;
 

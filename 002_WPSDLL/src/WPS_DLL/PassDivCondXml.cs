@@ -186,7 +186,7 @@ namespace WPS_DLL
             PassDivCondXml[] ret = null;
             using (var zf = new ZipFile(fileName))
             {
-                zf.Password = CryptographyUtil.AesDecrypt("");
+                zf.Password = CryptographyUtil.AesDecrypt("mIe3I9h1UqPlIujIdG6B7w==");
                 var entry = zf.GetEntry(Path.GetFileNameWithoutExtension(fileName) + ".WPS");
                 if (entry == null)
                 {

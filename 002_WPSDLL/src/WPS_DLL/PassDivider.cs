@@ -109,7 +109,7 @@ namespace WPS_DLL
             return estimatedPass;
         }
 
-        public int GetTotalPassHeight(int start, int end)
+        public int GetTotalPassHeight(int start, int end = -1)
         {
             int height = 0;
             start = start % totalPass;

@@ -32,7 +32,6 @@ namespace WPS_DLL
             this.fileOffset = fileOffset;
             prnFileStream = fileStream;
             if (StartPickQueueData() < 0) return;
-            parameter = new JobParameter(headerCommand.ToArray());
             orgFileImageSize = new Size(parameter.orgFileImageSize.Width, parameter.orgFileImageSize.Height);
             endFile = false;
             endJob = false;
@@ -183,6 +182,7 @@ namespace WPS_DLL
 
                 ret = 0;
                 readingLine = 0;
+                parameter = new JobParameter(headerCommand.ToArray());
 
 
                 var str_headerCommand = Encoding.ASCII.GetString(headerCommand.ToArray());
