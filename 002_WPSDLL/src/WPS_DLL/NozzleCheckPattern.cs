@@ -164,8 +164,7 @@ namespace WPS_DLL
         /// <param name="outPipeName">出力パイプ名</param>
         public static int OutNozzleCheckPattern(System.IntPtr PMans, int length, System.IntPtr outPipeName)
         {
-            WpsErrorCode rtn = WpsErrorCode.WPS_ERROR_NONE;
-            return (int)rtn;
+            return WpsOutNozzleCheckPattern(PMans, length, outPipeName);
         }
         #endregion
     }

@@ -31,9 +31,9 @@ namespace WPS_DLL
             readingLine = 0;
             this.fileOffset = fileOffset;
             prnFileStream = fileStream;
+            endFile = false;
             if (StartPickQueueData() < 0) return;
             orgFileImageSize = new Size(parameter.orgFileImageSize.Width, parameter.orgFileImageSize.Height);
-            endFile = false;
             endJob = false;
             nextJob = false;
         }

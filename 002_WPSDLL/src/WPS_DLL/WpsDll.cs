@@ -1372,7 +1372,7 @@ namespace WPS_DLL
         private static void abortProgram()
         {
         }
-        // abortとonePassがFileCreate,Changed,Deleteで発動、DLLからは設定のみで発動条件をテストしていたので実装のみ
+        // abortとonePassがFileCreate,Changed,Deleteで発動、abortの監視はWpsOptionSettingsが--abort-notification-fileを受けたときに設定する
         private static void watcher_Changed(Object source, FileSystemEventArgs e)
         {
             switch (e.ChangeType)
@@ -1499,7 +1499,7 @@ namespace WPS_DLL
         {
             if (pWriteLog != null)
             {
-                byte[] logBytes = Encoding.Unicode.GetBytes(logString);
+                byte[] logBytes = Encoding.Unicode.GetBytes(logString + "\0");
                 fixed (byte* p = logBytes)
                 {
                     pWriteLog((int)logLevel, (IntPtr)p);
@@ -1662,6 +1662,8 @@ namespace WPS_DLL
             string cmdOption = Marshal.PtrToStringAuto(options);
             string[] args = cmdOption.Split(new char[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
             checkCommandOptions(args, ref arguments);
+            if (arguments.ContainsKey(Abort))
+                setDirectoryWatcher(arguments);
             string logString = string.Format("{0}:Options={1}",
                     MethodBase.GetCurrentMethod().Name, cmdOption);
             outLog(LogLevel.Trace, logString);
@@ -1767,6 +1769,7 @@ namespace WPS_DLL
             else{
                 printerName = Marshal.PtrToStringAuto(modelName);
                 pmAns = Marshal.PtrToStringAuto(basePmCommands);
+                Array.Clear(orgFileHeader, 0, orgFileHeader.Length);
                 Marshal.Copy(basePmCommands, orgFileHeader, 0, pmAns.Length);
                 logString = string.Format("{0}:Printer={1},VJdefault={2}",
                     MethodBase.GetCurrentMethod().Name, printerName, vjDefault);
