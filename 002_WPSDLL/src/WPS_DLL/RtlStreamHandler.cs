@@ -74,6 +74,8 @@ namespace WPS_DLL
                 //読み込むバイト数
                 int count = BufMax - dataBuf.Count;
                 int readCount = prnFileStream.BaseStream.Read(readData, 0, count);
+                if (readCount == 0 && count > 0)
+                    throw new IOException("Stream is dis connected.");
                 if (readCount < count && WpsDll.ByteSearch(readData, new byte[] { 27, 42, 114, 67 }, 0) > 0)
                     endFile = true;
                 dataBuf.Enqueue(readData, 0, readCount);

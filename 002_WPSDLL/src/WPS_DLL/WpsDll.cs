@@ -166,9 +166,9 @@ namespace WPS_DLL
                 Socket client = (Socket)ar.AsyncState;
                 // Complete the connection.
                 client.EndConnect(ar);
-                connectDone.Set();
             }
             catch (Exception ) { }
+            connectDone.Set();
         }
 
         //非同期で呼び出されるサーバにデータ送信を完了を知らせるコールバック

@@ -165,6 +165,16 @@ namespace WPS_DLL.Tests
         }
 
         [Fact]
+        public void ConversionOfATruncatedInputEndsWithAPipeError()
+        {
+            var input = TempFile("trunc.prn");
+            File.WriteAllBytes(input, File.ReadAllBytes(Path.Combine(Settings, "sample.prn")).Take(5000).ToArray());
+            var run = Task.Run(() => Host(Settings, "SAMPLE", "convert", input, TempFile(), PmAnswer).code);
+            Assert.True(run.Wait(10000));
+            Assert.Equal((int)WpsDll.WpsErrorCode.WPS_ERROR_PIPE, run.Result);
+        }
+
+        [Fact]
         public void TerminateOrTheAbortFileBreaksARunningConversion()
         {
             var input = PrintData(64, 40000, 1, (p, y, x) => x == y % 64);
@@ -220,6 +230,18 @@ namespace WPS_DLL.Tests
             Assert.True(receive.Wait(10000));
             listener.Stop();
             Assert.Equal(File.ReadAllBytes(file), receive.Result);
+        }
+
+        [Fact]
+        public void SendToAPortWhereNothingListensReturns()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port.ToString();
+            listener.Stop();
+            var send = Task.Run(() => Host("send", "127.0.0.1", port, Path.Combine(Settings, "sample.prn")).code);
+            Assert.True(send.Wait(10000));
+            Assert.Equal(0, send.Result);
         }
     }
 }
