@@ -53,12 +53,8 @@ namespace WPS_DLL
         /// </summary>
         private static string PmValue(string pm, string command)
         {
-            int idx = pm.IndexOf(command);
-            if (idx < 0)
-                return null;
-            idx += command.Length;
-            int end = pm.IndexOf(';', idx);
-            return end < 0 ? pm.Substring(idx) : pm.Substring(idx, end - idx);
+            var pick = WpsDll.PickPmCommand(pm, command);
+            return pick == "" ? null : pick.Substring(command.Length, pick.Length - command.Length - 1);
         }
 
         private static int? RasterValue(string text, string pattern)

@@ -295,7 +295,7 @@ namespace WPS_DLL
         /// <param name="pmCommand">対象文字列</param>
         /// <param name="pickCommand">取り出すコマンド文字列</param>
         /// <returns>取り出したコマンド、ない場合は""</returns>
-        private static string PickPmCommand(string pmCommand, string pickCommand)
+        internal static string PickPmCommand(string pmCommand, string pickCommand)
         {
             String retval = "";
             int idx = 0;
