@@ -109,6 +109,7 @@ public static class PackBits
             {
                 n = (-n) + 1;
                 if (destcnt + n > destp.Length) return -1;
+                if (bcnt >= sourcep.Length) return -1;
                 destp.AsSpan().Slice(destcnt, n).Fill(sourcep[bcnt]); bcnt++;
                 destcnt += n;
             }

@@ -113,10 +113,10 @@ namespace WPS_DLL
             {
                 int index = (numStart + i * width + plane * WpsDll.nozzleCheckStep * width);
                 if (i == WpsDll.nozzleCheckStep) index--;
-                if (index > bitmap.Width) break;
+                if (index >= bitmap.Width) break;
                 for (int j = 0; j < numNozzle; j += 2)
                 {
-                    if ((j + offsetY) > bitmap.Height)
+                    if ((j + offsetY) >= bitmap.Height)
                     {
                         break;
                     }

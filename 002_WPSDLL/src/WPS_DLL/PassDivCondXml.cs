@@ -16,12 +16,12 @@ namespace WPS_DLL
         public int offsetPF;
         public override string ToString()
         {
-            return string.Format(ID + "," + effectFileName + "," + offsetCr.ToString() + "," + offsetPF.ToString());
+            return ID + "," + effectFileName + "," + offsetCr.ToString() + "," + offsetPF.ToString();
         }
         public static EffectImplementData fromString(string str)
         {
             EffectImplementData ret = new EffectImplementData();
-            var arr = str.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
+            var arr = str.Split(new[] { ',' });
             if (arr.Length == 4)
             {
                 ret.ID = arr[0];
@@ -145,7 +145,7 @@ namespace WPS_DLL
             ss = pfOffsetTable.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             passDivCond.effectIndexTable2 = new List<string[]>();
             foreach (var x in effectIndexTable2)
-                passDivCond.effectIndexTable2.Add(x.Split(new[] { ',' }));
+                passDivCond.effectIndexTable2.Add((x ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries));
             if (effectDataTable != null)
             {
                 passDivCond.effectDataTable = new EffectImplementData[effectDataTable.Length];
@@ -173,9 +173,9 @@ namespace WPS_DLL
         public static PassDivCondXml[] LoadFromFile(string fileName)
         {
             var serializer = new XmlSerializer(typeof(PassDivCondXml[]));
-            var sr = new StreamReader(fileName, new UTF8Encoding(false));
-            var ret = (PassDivCondXml[])serializer.Deserialize(sr);
-            sr.Close();
+            PassDivCondXml[] ret;
+            using (var sr = new StreamReader(fileName, new UTF8Encoding(false)))
+                ret = (PassDivCondXml[])serializer.Deserialize(sr);
             for (int i = 0; i < ret.Length; i++) ret[i].printerName = Path.GetFileNameWithoutExtension(fileName);
             return ret;
         }
@@ -207,9 +207,8 @@ namespace WPS_DLL
         public static void SaveToFile(PassDivCondXml[] conds, string fileName)
         {
             var serializer = new XmlSerializer(typeof(PassDivCondXml[]));
-            var sw = new StreamWriter(fileName, false, new UTF8Encoding(false));
-            serializer.Serialize(sw, conds);
-            sw.Close();
+            using (var sw = new StreamWriter(fileName, false, new UTF8Encoding(false)))
+                serializer.Serialize(sw, conds);
         }
 
     }

@@ -346,7 +346,7 @@ namespace WPS_DLL
         public static byte[] ByteArrayOr(byte[] array, byte[] array2)
         {
             var returnBytes = new byte[array.Length];
-            Parallel.For(0, array.Length / array2.Length, i =>
+            Parallel.For(0, (array.Length + array2.Length - 1) / array2.Length, i =>
             {
                 for (int j = 0; j < array2.Length; ++j)
                 {
@@ -364,7 +364,7 @@ namespace WPS_DLL
         public static byte[] ByteArrayAnd(byte[] array, byte[] array2)
         {
             var returnBytes = new byte[array.Length];
-            Parallel.For(0, array.Length / array2.Length, i =>
+            Parallel.For(0, (array.Length + array2.Length - 1) / array2.Length, i =>
             {
                 for (int j = 0; j < array2.Length; ++j)
                 {
@@ -418,7 +418,7 @@ namespace WPS_DLL
 
             int copyTotal = Math.Min(smallArrayMod.Length, smallArray.Length);
             for (int k = 0; k < smallArrayMod.Length; k += smallArray.Length)
-                Array.Copy(smallArray, 0, smallArrayMod, k, copyTotal);
+                Array.Copy(smallArray, 0, smallArrayMod, k, Math.Min(copyTotal, smallArrayMod.Length - k));
 
             Vector<byte>[] chunks = new Vector<byte>[chunkCount];
             for (int j = 0; j < chunkCount; ++j)
@@ -452,8 +452,8 @@ namespace WPS_DLL
             var smallArrayMod = new byte[chunkCount * vectorSize];
 
             int copyTotal = Math.Min(smallArrayMod.Length, smallArray.Length);
-            for (int k = 0; k < bigArray.Length; k += smallArray.Length)
-                Array.Copy(smallArray, 0, smallArrayMod, k, copyTotal);
+            for (int k = 0; k < smallArrayMod.Length; k += smallArray.Length)
+                Array.Copy(smallArray, 0, smallArrayMod, k, Math.Min(copyTotal, smallArrayMod.Length - k));
 
             Vector<byte>[] chunks = new Vector<byte>[chunkCount];
             for (int j = 0; j < chunkCount; ++j)

@@ -65,7 +65,7 @@ namespace WPS_DLL
         //ファイルストリーム入力に限りEoFチェックを行いたい場合には、このメソッドは使わない。
         private bool checkQueue(int dataLength = 1)
         {
-            var readBytes = Math.Max(dataLength + 1, dataBuf.Count);
+            var readBytes = Math.Max(Math.Min(dataLength + 1, BufMax), dataBuf.Count);
 
             while (dataBuf.Count < readBytes && !endFile)
             {
@@ -76,7 +76,7 @@ namespace WPS_DLL
                 int readCount = prnFileStream.BaseStream.Read(readData, 0, count);
                 if (readCount == 0 && count > 0)
                     throw new IOException("Stream is dis connected.");
-                if (readCount < count && WpsDll.ByteSearch(readData, new byte[] { 27, 42, 114, 67 }, 0) > 0)
+                if (readCount < count && WpsDll.ByteSearch(readData.Take(readCount).ToArray(), new byte[] { 27, 42, 114, 67 }, 0) >= 0)
                     endFile = true;
                 dataBuf.Enqueue(readData, 0, readCount);
             }
@@ -268,6 +268,7 @@ namespace WPS_DLL
                                 }
                                 if ((PeekChar() ?? int.MinValue) == 0x07)
                                     nextJob = true;
+                                break;
                             }
                         }
                     }
@@ -343,7 +344,7 @@ namespace WPS_DLL
                                     if (tempLength > 0)
                                     {
                                         int inDataLength = 0;
-                                        var inData = new byte[Math.Min(tempLength, BufMax)];
+                                        var inData = new byte[Math.Min(tempLength, BufMax - 1)];
                                         Read(inData, 0, inData.Length);
                                         if (parameter.compressMode == 0)
                                         {
@@ -442,9 +443,15 @@ namespace WPS_DLL
                             else if (temp[0] == 0x57 || temp[0] == 0x56)   //'V' or 'W' Send data
                             {
                                 int.TryParse(Encoding.ASCII.GetString(tempChars, 0, tempIndex), out inDataLength);
-                                checkQueue();
+                                checkQueue(inDataLength);
                                 if (inDataLength < dataBuf.Count)
                                     ReadBytes(inDataLength);
+                            }
+                            else if (temp[0] == 0x59)   //'Y' blank lines
+                            {
+                                int.TryParse(Encoding.ASCII.GetString(tempChars, 0, tempIndex), out inDataLength);
+                                blankLine = Math.Max(lineCount + inDataLength - skipLine, 0);
+                                lineCount = Math.Min(lineCount + inDataLength, skipLine);
                             }
                             if (temp[0] == 0x57)
                             {

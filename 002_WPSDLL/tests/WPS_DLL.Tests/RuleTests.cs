@@ -2,8 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.IO.Pipes;
 using System.Linq;
 using System.Text;
+using System.Threading.Tasks;
 using ICSharpCode.SharpZipLib.Zip;
 using Xunit;
 
@@ -123,7 +125,9 @@ namespace WPS_DLL.Tests
         public void PassDivCondXmlRoundTripsThroughFileAndZip()
         {
             var dir = TempDir();
-            var conds = new[] { new PassDivCondXml(TwoPassCond()), new PassDivCondXml(TwoPassCond(16)) { pq = "1" } };
+            var withEmptyRow = TwoPassCond(16);
+            withEmptyRow.effectIndexTable2.Add(new string[0]);   // a plane with no effect: its row is written as null
+            var conds = new[] { new PassDivCondXml(TwoPassCond()), new PassDivCondXml(withEmptyRow) { pq = "1" } };
             var file = Path.Combine(dir, "MODEL.WPS");
             PassDivCondXml.SaveToFile(conds, file);
             var zip = Path.Combine(dir, "MODEL.ZIP");
@@ -141,9 +145,73 @@ namespace WPS_DLL.Tests
                 Assert.Equal((16, 2, 1, 2), (cond.totalNozzle, cond.passCR, cond.passPF, cond.totalPass));
                 Assert.Equal(new[] { 8, 8 }, cond.feedTable);
                 Assert.Equal(new[] { 0, 1 }, cond.crOffsetTable);
-                Assert.Equal("A", cond.effectIndexTable2[1][0]);
+                Assert.Equal(new[] { "A", "B" }, cond.effectIndexTable2[1]);
+                Assert.Empty(cond.effectIndexTable2[2]);
                 Assert.Equal(("B", "b.txt", 1, 1), (cond.effectDataTable[1].ID, cond.effectDataTable[1].effectFileName, cond.effectDataTable[1].offsetCr, cond.effectDataTable[1].offsetPF));
             }
+        }
+
+        // the in-pipe of a conversion, holding the whole print data
+        static RtlStreamHandler Reader(string text)
+        {
+            var name = "rtl_" + Guid.NewGuid().ToString("N");
+            var server = new NamedPipeServerStream(name, PipeDirection.Out);
+            var client = new NamedPipeClientStream(".", name, PipeDirection.In);
+            var connected = server.WaitForConnectionAsync();
+            client.Connect(10000);
+            connected.Wait();
+            var data = Encoding.GetEncoding(28591).GetBytes(text);
+            server.Write(data, 0, data.Length);
+            return new RtlStreamHandler(new BinaryReader(client));
+        }
+
+        static string Job(string id, int width, int height) => "\x07" + id + "*IDSAMPLE;*PQ2;*IP1,2;*FF;\x1b%B0P\x1b*r" + width * 2 + "S\x1b*r" + height + "T\x1b*r-1U\x1b*b0M\x1b*r1A";
+
+        [Fact]
+        public void RtlStreamHandlerSkipsRowsAndBlankRowsAndFindsTheNextJob()
+        {
+            // 50 rows of 997 bytes, more than the reader queues at once; rows 11-13 blank.
+            // Each row starts with its number, and its other pixels read as a row command.
+            var text = new StringBuilder(Job("TESTJOB1", 4000, 50));
+            for (int y = 0; y < 50; y++)
+                text.Append(y == 11 ? "\x1b*b3Y" : y == 12 || y == 13 ? "" : "\x1b*b997W" + (char)y + string.Concat(Enumerable.Repeat("\x1b*bW", 249)));
+            text.Append("\x1b*rC\x1b" + "E" + Job("TESTJOB2", 8, 1));
+            var reader = Reader(text.ToString());
+
+            Assert.Equal(1, reader.GetPrnBandData(12, 1, out var band));
+            Assert.All(band[0][0], b => Assert.Equal(0, b));
+            Assert.Equal(1, reader.GetPrnBandData(45, 1, out band));
+            Assert.Equal(45, band[0][0][0]);
+            Assert.Equal(46, reader.readingLine);
+
+            Assert.True(reader.CheckRemainingData());
+            Assert.Equal(0, reader.StartPickQueueData());
+            Assert.Equal("\x07TESTJOB2*IDSAMPLE;*PQ2;*IP1,2;*FF;", reader.parameter.pmCommands);
+        }
+
+        [Fact]
+        public void RtlStreamHandlerReadsAndSkipsRowsLongerThanItsQueue()
+        {
+            var wide = "\x1b*b40000W" + new string('U', 40000);
+            var reader = Reader(Job("WIDEJOB1", 160000, 4) + wide + "\x1b*b2W\x01\x02" + wide + "\x1b*b1W\x03\x1b*rC\x1b" + "E");
+            List<List<byte[]>> band = null, last = null;
+            var read = Task.Run(() => (reader.GetPrnBandData(0, 2, out band), reader.GetPrnBandData(3, 1, out last)));
+            Assert.True(read.Wait(10000));
+            Assert.Equal((2, 1), read.Result);
+            Assert.Equal(new byte[] { 1, 2 }, band[0][1].Take(2));
+            Assert.Equal(3, last[0][0][0]);
+        }
+
+        [Fact]
+        public void RtlStreamHandlerSeesTheEndOfRasterThatStartsARead()
+        {
+            // the reader's first read takes 38912 bytes: the end of raster starts its second
+            var head = Job("ENDJOB01", 160000, 2);
+            int length = 38912 - head.Length - "\x1b*b00000W".Length;
+            var reader = Reader(head + "\x1b*b" + length + "W" + new string('U', length) + "\x1b*rC\x1b" + "E");
+            var read = Task.Run(() => reader.GetPrnBandData(0, 2, out _));
+            Assert.True(read.Wait(10000));
+            Assert.Equal(1, read.Result);
         }
 
         [Fact]
