@@ -436,20 +436,19 @@ namespace WPS_DLL
                                 tempChars[tempIndex++] = temp[0];
                                 Read(temp, 0, 1);
                             }
+                            int.TryParse(Encoding.ASCII.GetString(tempChars, 0, tempIndex), out inDataLength);
                             if (temp[0] == 0x4D && tempIndex > 0)
                             {
                                 parameter.compressMode = (int)Char.GetNumericValue((char)tempChars[0]);
                             }
                             else if (temp[0] == 0x57 || temp[0] == 0x56)   //'V' or 'W' Send data
                             {
-                                int.TryParse(Encoding.ASCII.GetString(tempChars, 0, tempIndex), out inDataLength);
                                 checkQueue(inDataLength);
                                 if (inDataLength < dataBuf.Count)
                                     ReadBytes(inDataLength);
                             }
                             else if (temp[0] == 0x59)   //'Y' blank lines
                             {
-                                int.TryParse(Encoding.ASCII.GetString(tempChars, 0, tempIndex), out inDataLength);
                                 blankLine = Math.Max(lineCount + inDataLength - skipLine, 0);
                                 lineCount = Math.Min(lineCount + inDataLength, skipLine);
                             }
