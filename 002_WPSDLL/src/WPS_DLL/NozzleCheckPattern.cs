@@ -1,14 +1,7 @@
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Imaging;
-using System.IO.Pipes;
-
-using System.Xml.Schema;
-using System;
 
 using static WPS_DLL.WpsDll;
-using System.IO.Compression;
-using System.Security.Policy;
 
 namespace WPS_DLL
 {

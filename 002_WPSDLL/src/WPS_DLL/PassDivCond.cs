@@ -1,21 +1,8 @@
-using System.Drawing.Imaging;
-using System.IO.Pipes;
-
-using System.Xml.Schema;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 
-using static WPS_DLL.WpsDll;
-using static WPS_DLL.NozzleCheckPattern;
-
-using size_t = System.Int32;
-using int32 = System.Int32;
-using UInt32 = System.UInt32;
-using uint32 = System.UInt32;
-using int8 = System.SByte;
-using UInt8 = System.Byte;
 namespace WPS_DLL
 {
     /// <summary>

@@ -8,13 +8,9 @@ using System.Text;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Drawing;
 using System.Diagnostics;
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
-using System.Drawing.Imaging;
-using System.Runtime.CompilerServices;
-using ICSharpCode.SharpZipLib.Zip;
 using Bitmap = System.Drawing.Bitmap;
 using Size = System.Drawing.Size;
 namespace WPS_DLL
