@@ -13,7 +13,7 @@ namespace WPS_DLL
         public string pmCommands;
         public string printQuality;
         public string modelID;
-        public int efPamarm;
+        public int efParam;
         public int dotSize;
         public int? bitPerPix;
         public int? dotFamily;
@@ -34,7 +34,7 @@ namespace WPS_DLL
             var pm = pmCommands ?? text;
             printQuality = PmValue(pm, "*PQ") ?? "";
             modelID = PmValue(pm, "*ID") ?? "";
-            int.TryParse(PmValue(pm, "*EF"), out efPamarm);
+            int.TryParse(PmValue(pm, "*EF"), out efParam);
             var ip = (PmValue(pm, "*IP") ?? "").Split(',');
             dotSize = ip.Length > 1 && int.TryParse(ip[1], out int size) ? size : 1;
             bitPerPix = dotSize;

@@ -15,7 +15,7 @@ namespace WPS_DLL
     {
         private int headPosition;
         private int prev_headPosition;
-        private Dictionary<string, PrintEffect> printeffects;
+        private Dictionary<string, PrintEffect> printEffects;
         private int[] feedTable;
         private int[] crOffsetTable;
         private List<string[]> effectIndexTable;   // indexed by effectIndexTable[plane][simplePass]
@@ -43,7 +43,7 @@ namespace WPS_DLL
         private int adjustPassCR;
         private List<int> planeSelection;
         private int moeResolution;
-        private const int rasterMaxPixcel = 299568;
+        private const int rasterMaxPixel = 299568;
 
         public Size UpdateImageHeight(int height)
         {
@@ -53,7 +53,7 @@ namespace WPS_DLL
 
         public PassDivider(PassDivCond cond, Size imageSize, int bitPerPixel, int nozzleResolution, int outPrintWidth, int colorMode = -1, List<int> argPlaneSelection = null)
         {
-            printeffects = cond.printEffects;
+            printEffects = cond.printEffects;
             feedTable = cond.feedTable;
             crOffsetTable = cond.crOffsetTable;
             effectIndexTable = cond.effectIndexTable2;
@@ -188,7 +188,7 @@ namespace WPS_DLL
                             var band = bandData[i][relativeAddress];
                             byte[] bandToProceed = PickCrPass(band, crOffsetTable[feedTableIndex], passCR / adjustPassCR, bitPerPixel);
                             if (planeSelection == null || planeSelection.IndexOf(i + 1) >= 0)
-                                bandToProceed = ByteArrayAnd2(bandToProceed, printeffects[effectIndexTable[i][simplePass]].maskData[lane]);
+                                bandToProceed = ByteArrayAnd2(bandToProceed, printEffects[effectIndexTable[i][simplePass]].maskData[lane]);
                             else
                                 bandToProceed = ByteArrayAnd2(bandToProceed, new byte[1]);
                             Array.Resize(ref bandToProceed, (int)(passBandBit / 8));
@@ -403,7 +403,7 @@ namespace WPS_DLL
 
         private static int vectorSize = Vector<byte>.Count;
         private static byte[] rightShift = new byte[vectorSize];
-        private static byte[] returnBytes = new byte[rasterMaxPixcel * 2 / 8];
+        private static byte[] returnBytes = new byte[rasterMaxPixel * 2 / 8];
         public static byte[] ByteArrayAnd2(byte[] array, byte[] array2)
         {
             int length = ((array.Length + vectorSize - 1) / vectorSize) * vectorSize;
@@ -507,7 +507,7 @@ namespace WPS_DLL
             return new byte[(array.Length / passCr + 7) / 8 * 8 * bitPerPixel];
         }
 
-        private static byte[] bytes = new byte[rasterMaxPixcel * 2 / 8];
+        private static byte[] bytes = new byte[rasterMaxPixel * 2 / 8];
         public static byte[] Pick2Pass1bpp(byte[] array)
         {
             var count = ((array.Length + 1) / 2 + 7) / 8 * 8;

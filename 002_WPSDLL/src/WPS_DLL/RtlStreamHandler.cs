@@ -45,7 +45,7 @@ namespace WPS_DLL
         }
 
         //キューの残りデータ数がデータサイズ以下であれば、キューにデータを入れる。
-        private bool checkQueue_ChechEoR(int dataLength = 1)
+        private bool checkQueue_CheckEoR(int dataLength = 1)
         {
             var readBytes = Math.Max(dataLength + 1, dataBuf.Count);
 

@@ -351,7 +351,7 @@ namespace WPS_DLL
         private static int StartConversion(JobParameter job, PassDivCond cond, string pmAns,
                                             RtlStreamHandler rtlFileHandler,
                                             PipeStream prnStream, PipeStream fileStream, 
-                                            bool showProgrress = false)
+                                            bool showProgress = false)
         {
             if (job.pmCommands.Length <= 0)
                 return (int)WpsErrorCode.WPS_ERROR_CONVERSION;
@@ -457,7 +457,7 @@ namespace WPS_DLL
 
                     for (int passTop = 0; passTop < cond.totalPass && !lastData; passTop++)
                     {
-                        if (showProgrress)
+                        if (showProgress)
                             Console.Write((passTop+1).ToString() + "/" + estimateTotal.ToString() + "\r");
                         //0～totalPassまで 半分からスタートさせ最大98%まで
                         if (rtlFile.orgFileImageSize.Height > 0)
@@ -492,7 +492,7 @@ namespace WPS_DLL
                             StatusReport(ReportStatus.Progress, divArray.CurrentPath * 99 / estimateTotal + 1);
                         else
                             StatusReport(ReportStatus.Progress, -1);
-                        if (showProgrress)
+                        if (showProgress)
                             Console.Write((allCount + 1 + cond.totalPass).ToString() + "/" + estimateTotal.ToString() + "\r");
                         //ダウンロードが終わったのにプログレスバーが進んでいない場合行の変化でプログレスバーを進める
                         StatusReport(ReportStatus.Spool, nextPickHeight);
@@ -531,7 +531,7 @@ namespace WPS_DLL
                     int blankCount = 0;
                     while (nextPickHeight < rtlFileHandler.readingLine + cond.blankLines)
                     {
-                        if (showProgrress)
+                        if (showProgress)
                             Console.Write((blankCount + estimateTotal + 1).ToString() + "/" + estimateTotal.ToString() + "\r");
                         divArray.UpdateImageHeight(rtlFileHandler.readingLine + cond.blankLines);
                         if (cancelTransform)
@@ -590,7 +590,7 @@ namespace WPS_DLL
         }
         private static int StartNozzleCheck(JobParameter job, PassDivCond cond, string pmAns,
                                             PipeStream prnStream, PipeStream fileStream,
-                                            bool showProgrress = false)
+                                            bool showProgress = false)
         {
             if (job.pmCommands.Length <= 0)
                 return (int)WpsErrorCode.WPS_ERROR_CONVERSION;
@@ -685,7 +685,7 @@ namespace WPS_DLL
                     writeOutHeader(outStream2, pmCommands, new Size(useImageWidth, job.orgFileImageSize.Height), job.bitPerPix.Value, job.outColorMode, comsLength);
                     for (int pPath = 0; pPath < finalLine && !lastData; pPath++)
                     {
-                        if (showProgrress)
+                        if (showProgress)
                             Console.Write((pPath + 1).ToString() + "/" + finalLine.ToString() + "\r");
                         if( job.orgFileImageSize.Height > 0)
                             StatusReport(ReportStatus.Progress, pPath * 99 / finalLine + 1);
@@ -748,7 +748,7 @@ namespace WPS_DLL
                     outLog(LogLevel.Trace, "NozzleCheck Pattern complete ( " + finalLine.ToString() + "Line)\r");
                     while ( lastData2 < pickLine + blankBand)
                     {
-                        if (showProgrress)
+                        if (showProgress)
                             Console.Write((pPath2 + finalLine + 1).ToString() + "/" + finalLine.ToString() + "\r");
                         if (cancelTransform)
                         {
@@ -802,7 +802,7 @@ namespace WPS_DLL
         }
         private static int StartNozzleCheck2(JobParameter job, PassDivCond cond, string pmAns,
                                             PipeStream prnStream, PipeStream fileStream, 
-                                            bool showProgrress = false)
+                                            bool showProgress = false)
         {
             if (job.pmCommands.Length <= 0)
                 return (int)WpsErrorCode.WPS_ERROR_CONVERSION;
@@ -906,7 +906,7 @@ namespace WPS_DLL
                     for (int color = 0; color < job.outColorMode && !lastData; color += 2)
                         for (int pPath = 0; pPath < divHeight; pPath++)
                         {
-                            if (showProgrress)
+                            if (showProgress)
                                 Console.Write((color * divHeight + pPath + 1).ToString() +
                                             "/" + (finalLine).ToString() + "\r");
                             if (job.orgFileImageSize.Height > 0)
@@ -990,7 +990,7 @@ namespace WPS_DLL
                     outLog(LogLevel.Trace, "NozzleCheck Pattern complete ( " + finalLine.ToString() + "Line)\r");
                     while (blankBand > 0 && lastData2 < pickLine + blankBand)
                     {
-                        if (showProgrress)
+                        if (showProgress)
                             Console.Write((pPath2 + finalLine + 1).ToString() + "/" + (finalLine).ToString() +"\r");
                         if (cancelTransform)
                         {
@@ -1590,7 +1590,7 @@ namespace WPS_DLL
                     else
                     {
                         onePassAddFlag = 0;
-                        passDivConds.efNum = parameter.efPamarm;
+                        passDivConds.efNum = parameter.efParam;
                         stateTrans = WpsStatusCode.WPS_STATUS_CONFIGFILE;
                         passDivConds.blankLines = 0;
                         //まずは指定
@@ -1844,7 +1844,7 @@ namespace WPS_DLL
                         parameter.bitPerPix = 1;
 
                         onePassAddFlag = 0;
-                        passDivConds.efNum = parameter.efPamarm;
+                        passDivConds.efNum = parameter.efParam;
                         stateTrans = WpsStatusCode.WPS_STATUS_CONFIGFILE;
                         pmAns = MakePMcomString(parameter, passDivConds);
                         StatusReport(ReportStatus.Status, (int)stateTrans);

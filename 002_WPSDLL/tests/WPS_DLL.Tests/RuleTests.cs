@@ -44,7 +44,7 @@ namespace WPS_DLL.Tests
                 + "\x1b*r64S\x1b*r10T\x1b*r-4U\x1b*b2M\x1b*r1A").CopyTo(header, 0);
             var job = new JobParameter(header);
             Assert.Equal("12345678*IDSAMPLE;*PQ2;*EF3;*IP1,2;*WF4;*DN1;*FF;", job.pmCommands);
-            Assert.Equal(("SAMPLE", "2", 3, 2, 2, 4, 1), (job.modelID, job.printQuality, job.efPamarm, job.dotSize, job.bitPerPix, job.dotFamily, job.direction));
+            Assert.Equal(("SAMPLE", "2", 3, 2, 2, 4, 1), (job.modelID, job.printQuality, job.efParam, job.dotSize, job.bitPerPix, job.dotFamily, job.direction));
             Assert.Equal(new Size(32, 10), job.orgFileImageSize);
             Assert.Equal((4, 4, 2), (job.colorMode, job.outColorMode, job.compressMode));
             Assert.Empty(job.planeSelection);
