@@ -19,7 +19,7 @@ namespace WPS_DLL
         private int[] feedTable;
         private int[] crOffsetTable;
         private List<string[]> effectIndexTable;   // indexed by effectIndexTable[plane][simplePass]
-        public int CurrentPath => currentPath;
+        public int CurrentPass => currentPass;
         public int FeedTableIndex => feedTableIndex;
         private int totalNozzle;
         private int totalPass;
@@ -27,7 +27,7 @@ namespace WPS_DLL
         private int passCR;
         private int passPF;
         private Size imageSize;
-        private int currentPath;
+        private int currentPass;
         private int basePass;
         private int addPass;
         private int feedTableIndex;
@@ -138,11 +138,11 @@ namespace WPS_DLL
             prev_headPosition = headPosition;
             for (int i = 0; i < pass; i++)
             {
-                currentPath++;
-                if (currentPath <= totalPass)
-                    feedTableIndex = currentPath - 1;
+                currentPass++;
+                if (currentPass <= totalPass)
+                    feedTableIndex = currentPass - 1;
                 else
-                    feedTableIndex = ((currentPath - addPass - 1) % (basePass)) + addPass;
+                    feedTableIndex = ((currentPass - addPass - 1) % (basePass)) + addPass;
                 headPosition += feedTable[feedTableIndex];
                 processTop = headPosition;
                 processBottom = processTop + (totalNozzle - numNgTop - numNgBottom - 1) * passPF;

@@ -235,7 +235,7 @@ namespace WPS_DLL
         public static int nozzleCheckWidth = 32;
         public static int nozzleCheckStep = 100;
         private static ulong bandTotalBit = 0;
-        private static ulong pathBandBit = 0;
+        private static ulong passBandBit = 0;
         private static Dictionary<string, string> arguments = new Dictionary<string, string>();
         private static string baseDirectory="";
         private static string printerName = "";
@@ -461,7 +461,7 @@ namespace WPS_DLL
                             Console.Write((passTop+1).ToString() + "/" + estimateTotal.ToString() + "\r");
                         //0～totalPassまで 半分からスタートさせ最大98%まで
                         if (rtlFile.orgFileImageSize.Height > 0)
-                            StatusReport(ReportStatus.Progress, divArray.CurrentPath * 99 / estimateTotal + 1);
+                            StatusReport(ReportStatus.Progress, divArray.CurrentPass * 99 / estimateTotal + 1);
                         else
                             StatusReport(ReportStatus.Progress, -1);
                         if (cancelTransform)
@@ -473,8 +473,8 @@ namespace WPS_DLL
                         List<List<byte[]>> outData;
                         divArray.GetPassData(fileData, pickLine, out outData, false);
 
-                        writePassHeader(outStream, divArray.CurrentPath - 1, cond.crOffsetTable[divArray.FeedTableIndex], currentFeed);
-                        writePassHeader(outStream2, divArray.CurrentPath - 1, cond.crOffsetTable[divArray.FeedTableIndex], currentFeed + headFeedQuant * onePassAddFlag);
+                        writePassHeader(outStream, divArray.CurrentPass - 1, cond.crOffsetTable[divArray.FeedTableIndex], currentFeed);
+                        writePassHeader(outStream2, divArray.CurrentPass - 1, cond.crOffsetTable[divArray.FeedTableIndex], currentFeed + headFeedQuant * onePassAddFlag);
                         writePlaneData(outStream, outData);
                         writePlaneData(outStream2, outData);
 
@@ -489,7 +489,7 @@ namespace WPS_DLL
                     while (nextPickHeight < rtlFileHandler.readingLine)
                     {
                         if (rtlFile.orgFileImageSize.Height > 0)
-                            StatusReport(ReportStatus.Progress, divArray.CurrentPath * 99 / estimateTotal + 1);
+                            StatusReport(ReportStatus.Progress, divArray.CurrentPass * 99 / estimateTotal + 1);
                         else
                             StatusReport(ReportStatus.Progress, -1);
                         if (showProgress)
@@ -503,7 +503,7 @@ namespace WPS_DLL
                         }
                         List<List<byte[]>> fileData2;
                         int getBands;
-                        if ((getBands = rtlFileHandler.GetPrnBandData(readingPos, divArray.GetSimplePassHeight(divArray.CurrentPath - 1, divArray.CurrentPath - 1), out fileData2)) > 0)
+                        if ((getBands = rtlFileHandler.GetPrnBandData(readingPos, divArray.GetSimplePassHeight(divArray.CurrentPass - 1, divArray.CurrentPass - 1), out fileData2)) > 0)
                         {
                             divArray.UpdateImageHeight(rtlFileHandler.readingLine);
                             for (int plane = 0; plane < fileData.Count(); plane++)
@@ -512,19 +512,19 @@ namespace WPS_DLL
                         }
                         for (int plane = 0; plane < fileData.Count(); plane++)
                             fileData[plane].RemoveRange(0,
-                                Math.Min(divArray.GetSimplePassHeight(divArray.CurrentPath - 1, divArray.CurrentPath - 1), fileData[0].Count()));
+                                Math.Min(divArray.GetSimplePassHeight(divArray.CurrentPass - 1, divArray.CurrentPass - 1), fileData[0].Count()));
 
                         List<List<byte[]>> outData;
                         divArray.GetPassData(fileData, pickLine, out outData, false);
-                        writePassHeader(outStream, divArray.CurrentPath - 1, cond.crOffsetTable[divArray.FeedTableIndex], currentFeed);
-                        writePassHeader(outStream2, divArray.CurrentPath - 1, cond.crOffsetTable[divArray.FeedTableIndex], currentFeed + headFeedQuant * onePassAddFlag);
+                        writePassHeader(outStream, divArray.CurrentPass - 1, cond.crOffsetTable[divArray.FeedTableIndex], currentFeed);
+                        writePassHeader(outStream2, divArray.CurrentPass - 1, cond.crOffsetTable[divArray.FeedTableIndex], currentFeed + headFeedQuant * onePassAddFlag);
                         writePlaneData(outStream, outData);
                         writePlaneData(outStream2, outData);
 
                         lastData = divArray.ProceedPass(out currentFeed, out nextPickHeight, out endLine);
                         if (lastData)
                             lastPassFeed = divArray.GetFinalPF(blankBand / cond.passPF);
-                        pickLine += divArray.GetSimplePassHeight(divArray.CurrentPath - 1, divArray.CurrentPath - 1);
+                        pickLine += divArray.GetSimplePassHeight(divArray.CurrentPass - 1, divArray.CurrentPass - 1);
                     }
 
                     outLog(LogLevel.Trace, "Recieve complete ( " + rtlFile.readingLine.ToString() + "Line)\r");
@@ -543,8 +543,8 @@ namespace WPS_DLL
                         //GA2.22以降では背景の指定があるのでBlank String送出
                         List<List<byte[]>> outData;
                         divArray.GetBlankPass(fileData,out outData);
-                        writePassHeader(outStream, divArray.CurrentPath - 1, cond.crOffsetTable[divArray.FeedTableIndex], currentFeed);
-                        writePassHeader(outStream2, divArray.CurrentPath - 1, cond.crOffsetTable[divArray.FeedTableIndex], currentFeed);
+                        writePassHeader(outStream, divArray.CurrentPass - 1, cond.crOffsetTable[divArray.FeedTableIndex], currentFeed);
+                        writePassHeader(outStream2, divArray.CurrentPass - 1, cond.crOffsetTable[divArray.FeedTableIndex], currentFeed);
                         writePlaneData(outStream, outData);
                         writePlaneData(outStream2, outData);
 
@@ -557,7 +557,7 @@ namespace WPS_DLL
 
                     rtlFileHandler.endPickPrnData();
 
-                    outLog(LogLevel.Trace, "TotalSend Pass : " + divArray.CurrentPath +"\r");
+                    outLog(LogLevel.Trace, "TotalSend Pass : " + divArray.CurrentPass +"\r");
                     swatch.Stop();
                 }
                 catch (TimeoutException toe)
@@ -683,12 +683,12 @@ namespace WPS_DLL
                         (nozzleResolution % 100 == 0 ? 7200 : 8640);
                     writeOutHeader(outStream, pmCommands, new Size(useImageWidth, job.orgFileImageSize.Height), job.bitPerPix.Value, job.outColorMode, comsLength);
                     writeOutHeader(outStream2, pmCommands, new Size(useImageWidth, job.orgFileImageSize.Height), job.bitPerPix.Value, job.outColorMode, comsLength);
-                    for (int pPath = 0; pPath < finalLine && !lastData; pPath++)
+                    for (int pPass = 0; pPass < finalLine && !lastData; pPass++)
                     {
                         if (showProgress)
-                            Console.Write((pPath + 1).ToString() + "/" + finalLine.ToString() + "\r");
+                            Console.Write((pPass + 1).ToString() + "/" + finalLine.ToString() + "\r");
                         if( job.orgFileImageSize.Height > 0)
-                            StatusReport(ReportStatus.Progress, pPath * 99 / finalLine + 1);
+                            StatusReport(ReportStatus.Progress, pPass * 99 / finalLine + 1);
                         else
                             StatusReport(ReportStatus.Progress, -1);
                         if (cancelTransform)
@@ -699,9 +699,9 @@ namespace WPS_DLL
                         int color = 0;
                         for ( color = 0; color < job.outColorMode; color++)
                         {
-                            if (pPath == 0 && color == 0)
+                            if (pPass == 0 && color == 0)
                                 outData.Add(NozzleCheckPattern.BitmapToArray(orgPattern, false));
-                            else if (pPath == 0 && color != 0)
+                            else if (pPass == 0 && color != 0)
                                 outData.Add(NozzleCheckPattern.BitmapToArray(orgPattern, true));
                             else
                             {
@@ -714,19 +714,19 @@ namespace WPS_DLL
                                 outData.Add(NozzleCheckPattern.BitmapToArray(orgPattern, false));
                             }
                         }
-                        writePassHeader(outStream, pPath, 0, passFeed);
-                        writePassHeader(outStream2, pPath, 0, passFeed + headFeedQuant * onePassAddFlag);
+                        writePassHeader(outStream, pPass, 0, passFeed);
+                        writePassHeader(outStream2, pPass, 0, passFeed + headFeedQuant * onePassAddFlag);
                         writePlaneData(outStream, outData);
                         writePlaneData(outStream2, outData);
 
-                        if (pPath == 0)
+                        if (pPass == 0)
                         {
                             passFeed = (MonospacedBitmapFont_9.GetDrawArea(1, blankHeight).Height + onePassAddFeed) * ((nozzleResolution % 100 == 0 ? 7200 : 8640) / nozzleResolution);
                             pickLine += MonospacedBitmapFont_9.GetDrawArea(1, blankHeight).Height;
                             lastData2 += MonospacedBitmapFont_9.GetDrawArea(1, blankHeight).Height;
                             nextPickHeight += MonospacedBitmapFont_9.GetDrawArea(1, blankHeight).Height;
                         }
-                        else if (pPath % (nozzleCheckStep / nozzleCheckInterval) == 0 && cond.headPfOffset.Length != 0)
+                        else if (pPass % (nozzleCheckStep / nozzleCheckInterval) == 0 && cond.headPfOffset.Length != 0)
                         {
                             passFeed = (cond.headPfOffset[0] + onePassAddFeed) * ((nozzleResolution % 100 == 0 ? 7200 : 8640) / nozzleResolution);
                             pickLine += cond.headPfOffset[0];
@@ -743,13 +743,13 @@ namespace WPS_DLL
                     }
                     pickLine = nextPickHeight + 1;
                     //背景塗
-                    int pPath2 = 0;
+                    int pPass2 = 0;
                     lastData2 = 0;
                     outLog(LogLevel.Trace, "NozzleCheck Pattern complete ( " + finalLine.ToString() + "Line)\r");
                     while ( lastData2 < pickLine + blankBand)
                     {
                         if (showProgress)
-                            Console.Write((pPath2 + finalLine + 1).ToString() + "/" + finalLine.ToString() + "\r");
+                            Console.Write((pPass2 + finalLine + 1).ToString() + "/" + finalLine.ToString() + "\r");
                         if (cancelTransform)
                         {
                             throw new TaskCanceledException();
@@ -758,8 +758,8 @@ namespace WPS_DLL
                         List<List<byte[]>> outData = new List<List<byte[]>>();
                         for(int color = 0; color < job.outColorMode * (cond.twoMountCtrl ? 2 : 1); color++)
                             outData.Add(NozzleCheckPattern.BitmapToArray(orgPattern, true));
-                        writePassHeader(outStream, finalLine + pPath2, 0, passFeed);
-                        writePassHeader(outStream2, finalLine + pPath2, 0, passFeed);
+                        writePassHeader(outStream, finalLine + pPass2, 0, passFeed);
+                        writePassHeader(outStream2, finalLine + pPass2, 0, passFeed);
                         writePlaneData(outStream, outData);
                         writePlaneData(outStream2, outData);
 
@@ -769,7 +769,7 @@ namespace WPS_DLL
                     }
                     writeFinalize(outStream, passFeed, feedRemain);
                     writeFinalize(outStream2, passFeed, feedRemain);
-                    outLog(LogLevel.Trace, "TotalSend Pass : " + (finalLine + pPath2) + "\r");
+                    outLog(LogLevel.Trace, "TotalSend Pass : " + (finalLine + pPass2) + "\r");
                     swatch.Stop();
                 }
                 catch (TimeoutException toe)
@@ -904,13 +904,13 @@ namespace WPS_DLL
                     passFeed = 0;
                     int blankHeight = nozzleCheckStep / 11;
                     for (int color = 0; color < job.outColorMode && !lastData; color += 2)
-                        for (int pPath = 0; pPath < divHeight; pPath++)
+                        for (int pPass = 0; pPass < divHeight; pPass++)
                         {
                             if (showProgress)
-                                Console.Write((color * divHeight + pPath + 1).ToString() +
+                                Console.Write((color * divHeight + pPass + 1).ToString() +
                                             "/" + (finalLine).ToString() + "\r");
                             if (job.orgFileImageSize.Height > 0)
-                                StatusReport(ReportStatus.Progress, (color / 2 * divHeight + pPath) * 99 / finalLine + 1);
+                                StatusReport(ReportStatus.Progress, (color / 2 * divHeight + pPass) * 99 / finalLine + 1);
                             else
                                 StatusReport(ReportStatus.Progress, -1);
                             if (cancelTransform)
@@ -920,41 +920,41 @@ namespace WPS_DLL
                             List<List<byte[]>> outData = new List<List<byte[]>>();
                             for (int insColor = 0; insColor < job.outColorMode; insColor++)
                             {
-                                if (pPath == 0)
+                                if (pPass == 0)
                                     if (insColor % 4 == 0 && insColor / 4 == color / 4)
                                         outData.Add(orgImg);
                                     else
                                         outData.Add(orgImg2Color3);
                                 else if (insColor == color)
-                                    if (pPath == 1)
+                                    if (pPass == 1)
                                         outData.Add(orgImg2Color2);
                                     else
                                         outData.Add(orgImg2Color);
                                 else
                                     if ((color / 4 == insColor / 4) && ((color + 1) % 4 == 0) && ((insColor + 1) % 4 == 2))
-                                        if (pPath == 1)
+                                        if (pPass == 1)
                                             outData.Add(orgImg2Color2);
                                         else
                                             outData.Add(orgImg2Color);
                                     else if ((insColor - 1) == color)
-                                        if (pPath == 1)
+                                        if (pPass == 1)
                                             outData.Add(orgImg3Color3);
                                         else
                                             outData.Add(orgImg3Color);
                                     else if ((color / 4 == insColor / 4) && ((color + 1 + 1) % 4 == 0) && ((insColor + 1) % 4 == 2))
-                                        if (pPath == 1)
+                                        if (pPass == 1)
                                             outData.Add(orgImg3Color3);
                                         else
                                             outData.Add(orgImg3Color);
                                     else
                                         outData.Add(orgImg2Color3);
                             }
-                            writePassHeader(outStream, pPath + color * divHeight / 2, 0, passFeed);
-                            writePassHeader(outStream2, pPath + color * divHeight / 2, 0, passFeed + headFeedQuant * onePassAddFlag);
+                            writePassHeader(outStream, pPass + color * divHeight / 2, 0, passFeed);
+                            writePassHeader(outStream2, pPass + color * divHeight / 2, 0, passFeed + headFeedQuant * onePassAddFlag);
                             writePlaneData(outStream, outData);
                             writePlaneData(outStream2, outData);
 
-                            if (pPath == divHeight - 1)
+                            if (pPass == divHeight - 1)
                             {
                                 passFeed = (NozzleCheckPattern.commentSpace.Height + onePassAddFeed) * ((nozzleResolution % 100 == 0 ? 7200 : 8640) / nozzleResolution);
                                 currentLine += NozzleCheckPattern.commentSpace.Height;
@@ -969,7 +969,7 @@ namespace WPS_DLL
                                     pickLine += cond.headPfOffset[0];
                                 }
                             }
-                            else if (pPath == 0)
+                            else if (pPass == 0)
                             {
                                 passFeed = (cond.totalNozzle + onePassAddFeed) * ((nozzleResolution % 100 == 0 ? 7200 : 8640) / nozzleResolution);
                                 currentLine += cond.totalNozzle;
@@ -986,12 +986,12 @@ namespace WPS_DLL
                         }
                     pickLine = currentLine + 1;
                     //背景塗
-                    int pPath2 = 0;
+                    int pPass2 = 0;
                     outLog(LogLevel.Trace, "NozzleCheck Pattern complete ( " + finalLine.ToString() + "Line)\r");
                     while (blankBand > 0 && lastData2 < pickLine + blankBand)
                     {
                         if (showProgress)
-                            Console.Write((pPath2 + finalLine + 1).ToString() + "/" + (finalLine).ToString() +"\r");
+                            Console.Write((pPass2 + finalLine + 1).ToString() + "/" + (finalLine).ToString() +"\r");
                         if (cancelTransform)
                         {
                             throw new TaskCanceledException();
@@ -1000,8 +1000,8 @@ namespace WPS_DLL
                         List<List<byte[]>> outData = new List<List<byte[]>>();
                         for (int color = 0; color < job.outColorMode; color++)
                             outData.Add(NozzleCheckPattern.BitmapToArray(orgPattern, true));
-                        writePassHeader(outStream, pPath2 + finalLine, 0, passFeed);
-                        writePassHeader(outStream2, pPath2 + finalLine, 0, passFeed);
+                        writePassHeader(outStream, pPass2 + finalLine, 0, passFeed);
+                        writePassHeader(outStream2, pPass2 + finalLine, 0, passFeed);
                         writePlaneData(outStream, outData);
                         writePlaneData(outStream2, outData);
 
@@ -1011,7 +1011,7 @@ namespace WPS_DLL
                     }
                     writeFinalize(outStream, passFeed, feedRemain);
                     writeFinalize(outStream2, passFeed, feedRemain);
-                    outLog(LogLevel.Trace, "TotalSend Pass : " + (finalLine + pPath2) + "\r");
+                    outLog(LogLevel.Trace, "TotalSend Pass : " + (finalLine + pPass2) + "\r");
                     swatch.Stop();
                 }
                 catch (TimeoutException toe)
@@ -1067,7 +1067,7 @@ namespace WPS_DLL
             PipeWriter(outWriter, Encoding.ASCII.GetBytes(cmd));
             //バンドのサイズを送る
             int actualDivide = passDivConds.passCR / (passDivConds.expandPass ? 2 : 1); //変倍時は２バンドあたり１行計算済み
-            pathBandBit = size / ((ulong)actualDivide );
+            passBandBit = size / ((ulong)actualDivide );
             cmd = "\x1b*h" + (size / ((ulong)actualDivide )).ToString() + "S";
             PipeWriter(outWriter, Encoding.ASCII.GetBytes(cmd));
             //-1 指定で実際に割り当てられたプレーン数を送る
@@ -1094,8 +1094,8 @@ namespace WPS_DLL
                 PipeWriter(outWriter, Encoding.ASCII.GetBytes(cmd));
             }
             //ここでパスを送る　パスが１０００を超えると下位１桁目が同じでないとエラーが出るので、100のバンドのパスを戻して１からとする。
-            string path = "\x1b*p-" + ((passNum % 130000) + 1).ToString() + "P";
-            PipeWriter(outWriter, Encoding.ASCII.GetBytes(path));
+            string pass = "\x1b*p-" + ((passNum % 130000) + 1).ToString() + "P";
+            PipeWriter(outWriter, Encoding.ASCII.GetBytes(pass));
             //ここでCR記録開始を送る
             string cr = "\x1b*h" + offsetCR.ToString() + "I";
             PipeWriter(outWriter, Encoding.ASCII.GetBytes(cr));
