@@ -18,22 +18,22 @@ namespace WPS_DLL
 		public static string AesEncrypt(string plain_text)
 		{
 			// 暗号アルゴリズムを作成
-			using (Aes ase = Aes.Create())
+			using (Aes aes = Aes.Create())
 			{
 				// AESで暗号化する
-				using (ICryptoTransform encryptor = ase
+				using (ICryptoTransform encryptor = aes
 				.CreateEncryptor(Encoding.UTF8.GetBytes(_aesKey), Encoding.UTF8.GetBytes(_aesIv)))
 				{
-					using (var sw = new MemoryStream())
+					using (var ms = new MemoryStream())
 					{
-						using (var cs = new CryptoStream(sw, encryptor, CryptoStreamMode.Write))
+						using (var cs = new CryptoStream(ms, encryptor, CryptoStreamMode.Write))
 						{
-							using (var ss = new StreamWriter(cs))
+							using (var sw = new StreamWriter(cs))
 							{
-								ss.Write(plain_text);
+								sw.Write(plain_text);
 							}
 						}
-						var cipherTextBinary = sw.ToArray();
+						var cipherTextBinary = ms.ToArray();
 						return Convert.ToBase64String(cipherTextBinary).ToString();
 					}
 				}
@@ -47,18 +47,18 @@ namespace WPS_DLL
 		public static string AesDecrypt(string base64_text)
         {
             var cipherTextBinary = Convert.FromBase64String(base64_text);
-            using (Aes ase = Aes.Create())
+            using (Aes aes = Aes.Create())
             {
-                using (ICryptoTransform decryptor = ase
+                using (ICryptoTransform decryptor = aes
                 .CreateDecryptor(Encoding.UTF8.GetBytes(_aesKey), Encoding.UTF8.GetBytes(_aesIv)))
                 {
-                    using (var sw = new MemoryStream(cipherTextBinary))
+                    using (var ms = new MemoryStream(cipherTextBinary))
                     {
-                        using (var cs = new CryptoStream(sw, decryptor, CryptoStreamMode.Read))
+                        using (var cs = new CryptoStream(ms, decryptor, CryptoStreamMode.Read))
                         {
-                            using (var ss = new StreamReader(cs))
+                            using (var sr = new StreamReader(cs))
                             {
-                                return ss.ReadToEnd();
+                                return sr.ReadToEnd();
                             }
                         }
                     }

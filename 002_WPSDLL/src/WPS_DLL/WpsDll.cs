@@ -395,13 +395,13 @@ namespace WPS_DLL
             pmCommands += "*FF0;";
 
             //PM設定に背景ドット出力はあるか？
-            string pmAnsPg = PickPmCommand(pmAns, "@BD");
-            if (pmAnsPg != "")
+            string pmAnsBd = PickPmCommand(pmAns, "@BD");
+            if (pmAnsBd != "")
             {
-                pmAnsPg = pmAnsPg.Trim(';');
-                pmAnsPg = pmAnsPg.Replace("@BD", "");
+                pmAnsBd = pmAnsBd.Trim(';');
+                pmAnsBd = pmAnsBd.Replace("@BD", "");
                 //perseconds からバンド数へ変換する
-                cond.blankLines = int.Parse(pmAnsPg) * (nozzleResolution * cond.passPF) / cond.moeResolution;
+                cond.blankLines = int.Parse(pmAnsBd) * (nozzleResolution * cond.passPF) / cond.moeResolution;
             }
             else
             {
@@ -424,25 +424,25 @@ namespace WPS_DLL
                     //出力は記録幅より大きくはならない。
                     int useImageWidth = job.orgFileImageSize.Width > (cond.paperWidth / job.bitPerPix.Value) ?
                                         cond.paperWidth / job.bitPerPix.Value : job.orgFileImageSize.Width;
-                    PassDivider divArray = new PassDivider(cond,rtlFile.orgFileImageSize, job.bitPerPix.Value, nozzleResolution, useImageWidth, 
+                    PassDivider passDivider = new PassDivider(cond,rtlFile.orgFileImageSize, job.bitPerPix.Value, nozzleResolution, useImageWidth, 
                                                             job.outColorMode.Value, job.planeSelection);
 
                     //最初の出力は、ここで取れる分だけだが、一度読んだ分は、記録位置とあわせて保存し、後段で再利用するのでファイルからは再度取得しない。
-                    int findBand = divArray.GetTotalPassHeight(0);
-                    int estimatePass = divArray.EstimateWholePass(rtlFile.orgFileImageSize.Height);
+                    int findBand = passDivider.GetTotalPassHeight(0);
+                    int estimatePass = passDivider.EstimateWholePass(rtlFile.orgFileImageSize.Height);
 
                     writeOutHeader(outStream, pmCommands, new Size(useImageWidth, rtlFile.orgFileImageSize.Height), job.bitPerPix.Value, job.outColorMode, 0);
                     writeOutHeader(outStream2, pmCommands, new Size(useImageWidth, rtlFile.orgFileImageSize.Height), job.bitPerPix.Value, job.outColorMode, 0);
 
                     List<List<byte[]>> fileData;
                     rtlFileHandler.GetPrnBandData(0, findBand, out fileData);
-                    divArray.UpdateImageHeight(rtlFileHandler.readingLine);
+                    passDivider.UpdateImageHeight(rtlFileHandler.readingLine);
                     int pickLine = 0;
                     bool lastData = false;
                     int currentFeed;
                     int endLine = 0;
                     int nextPickHeight=0;
-                    lastData = divArray.ProceedPass(out currentFeed, out nextPickHeight, out endLine);
+                    lastData = passDivider.ProceedPass(out currentFeed, out nextPickHeight, out endLine);
 
                     currentFeed = 0;
                     int passPickHeight = 0;
@@ -461,7 +461,7 @@ namespace WPS_DLL
                             Console.Write((passTop+1).ToString() + "/" + estimateTotal.ToString() + "\r");
                         //0～totalPassまで 半分からスタートさせ最大98%まで
                         if (rtlFile.orgFileImageSize.Height > 0)
-                            StatusReport(ReportStatus.Progress, divArray.CurrentPass * 99 / estimateTotal + 1);
+                            StatusReport(ReportStatus.Progress, passDivider.CurrentPass * 99 / estimateTotal + 1);
                         else
                             StatusReport(ReportStatus.Progress, -1);
                         if (cancelTransform)
@@ -471,14 +471,14 @@ namespace WPS_DLL
                         }
 
                         List<List<byte[]>> outData;
-                        divArray.GetPassData(fileData, pickLine, out outData, false);
+                        passDivider.GetPassData(fileData, pickLine, out outData, false);
 
-                        writePassHeader(outStream, divArray.CurrentPass - 1, cond.crOffsetTable[divArray.FeedTableIndex], currentFeed);
-                        writePassHeader(outStream2, divArray.CurrentPass - 1, cond.crOffsetTable[divArray.FeedTableIndex], currentFeed + headFeedQuant * onePassAddFlag);
+                        writePassHeader(outStream, passDivider.CurrentPass - 1, cond.crOffsetTable[passDivider.FeedTableIndex], currentFeed);
+                        writePassHeader(outStream2, passDivider.CurrentPass - 1, cond.crOffsetTable[passDivider.FeedTableIndex], currentFeed + headFeedQuant * onePassAddFlag);
                         writePlaneData(outStream, outData);
                         writePlaneData(outStream2, outData);
 
-                        lastData = divArray.ProceedPass(out currentFeed, out passPickHeight, out passEndLine);
+                        lastData = passDivider.ProceedPass(out currentFeed, out passPickHeight, out passEndLine);
                     }
                     pickLine = endLine + 1;
                     //データが少ない場合にメインループに入らなかったとき用の措置
@@ -489,7 +489,7 @@ namespace WPS_DLL
                     while (nextPickHeight < rtlFileHandler.readingLine)
                     {
                         if (rtlFile.orgFileImageSize.Height > 0)
-                            StatusReport(ReportStatus.Progress, divArray.CurrentPass * 99 / estimateTotal + 1);
+                            StatusReport(ReportStatus.Progress, passDivider.CurrentPass * 99 / estimateTotal + 1);
                         else
                             StatusReport(ReportStatus.Progress, -1);
                         if (showProgress)
@@ -503,28 +503,28 @@ namespace WPS_DLL
                         }
                         List<List<byte[]>> fileData2;
                         int getBands;
-                        if ((getBands = rtlFileHandler.GetPrnBandData(readingPos, divArray.GetSimplePassHeight(divArray.CurrentPass - 1, divArray.CurrentPass - 1), out fileData2)) > 0)
+                        if ((getBands = rtlFileHandler.GetPrnBandData(readingPos, passDivider.GetSimplePassHeight(passDivider.CurrentPass - 1, passDivider.CurrentPass - 1), out fileData2)) > 0)
                         {
-                            divArray.UpdateImageHeight(rtlFileHandler.readingLine);
+                            passDivider.UpdateImageHeight(rtlFileHandler.readingLine);
                             for (int plane = 0; plane < fileData.Count(); plane++)
                                 fileData[plane].AddRange(fileData2[plane]);
                             readingPos += getBands;
                         }
                         for (int plane = 0; plane < fileData.Count(); plane++)
                             fileData[plane].RemoveRange(0,
-                                Math.Min(divArray.GetSimplePassHeight(divArray.CurrentPass - 1, divArray.CurrentPass - 1), fileData[0].Count()));
+                                Math.Min(passDivider.GetSimplePassHeight(passDivider.CurrentPass - 1, passDivider.CurrentPass - 1), fileData[0].Count()));
 
                         List<List<byte[]>> outData;
-                        divArray.GetPassData(fileData, pickLine, out outData, false);
-                        writePassHeader(outStream, divArray.CurrentPass - 1, cond.crOffsetTable[divArray.FeedTableIndex], currentFeed);
-                        writePassHeader(outStream2, divArray.CurrentPass - 1, cond.crOffsetTable[divArray.FeedTableIndex], currentFeed + headFeedQuant * onePassAddFlag);
+                        passDivider.GetPassData(fileData, pickLine, out outData, false);
+                        writePassHeader(outStream, passDivider.CurrentPass - 1, cond.crOffsetTable[passDivider.FeedTableIndex], currentFeed);
+                        writePassHeader(outStream2, passDivider.CurrentPass - 1, cond.crOffsetTable[passDivider.FeedTableIndex], currentFeed + headFeedQuant * onePassAddFlag);
                         writePlaneData(outStream, outData);
                         writePlaneData(outStream2, outData);
 
-                        lastData = divArray.ProceedPass(out currentFeed, out nextPickHeight, out endLine);
+                        lastData = passDivider.ProceedPass(out currentFeed, out nextPickHeight, out endLine);
                         if (lastData)
-                            lastPassFeed = divArray.GetFinalPF(blankBand / cond.passPF);
-                        pickLine += divArray.GetSimplePassHeight(divArray.CurrentPass - 1, divArray.CurrentPass - 1);
+                            lastPassFeed = passDivider.GetFinalPF(blankBand / cond.passPF);
+                        pickLine += passDivider.GetSimplePassHeight(passDivider.CurrentPass - 1, passDivider.CurrentPass - 1);
                     }
 
                     outLog(LogLevel.Trace, "Recieve complete ( " + rtlFile.readingLine.ToString() + "Line)\r");
@@ -533,7 +533,7 @@ namespace WPS_DLL
                     {
                         if (showProgress)
                             Console.Write((blankCount + estimateTotal + 1).ToString() + "/" + estimateTotal.ToString() + "\r");
-                        divArray.UpdateImageHeight(rtlFileHandler.readingLine + cond.blankLines);
+                        passDivider.UpdateImageHeight(rtlFileHandler.readingLine + cond.blankLines);
                         if (cancelTransform)
                         {
                             rtlFileHandler.endPickPrnData();
@@ -542,14 +542,14 @@ namespace WPS_DLL
                         lastPassFeed -= currentFeed;
                         //GA2.22以降では背景の指定があるのでBlank String送出
                         List<List<byte[]>> outData;
-                        divArray.GetBlankPass(fileData,out outData);
-                        writePassHeader(outStream, divArray.CurrentPass - 1, cond.crOffsetTable[divArray.FeedTableIndex], currentFeed);
-                        writePassHeader(outStream2, divArray.CurrentPass - 1, cond.crOffsetTable[divArray.FeedTableIndex], currentFeed);
+                        passDivider.GetBlankPass(fileData,out outData);
+                        writePassHeader(outStream, passDivider.CurrentPass - 1, cond.crOffsetTable[passDivider.FeedTableIndex], currentFeed);
+                        writePassHeader(outStream2, passDivider.CurrentPass - 1, cond.crOffsetTable[passDivider.FeedTableIndex], currentFeed);
                         writePlaneData(outStream, outData);
                         writePlaneData(outStream2, outData);
 
                         int pLine = nextPickHeight;
-                        divArray.ProceedPass(out currentFeed, out nextPickHeight, out endLine);
+                        passDivider.ProceedPass(out currentFeed, out nextPickHeight, out endLine);
                         pickLine += (nextPickHeight - pLine);
                     }
                     writeFinalize(outStream, currentFeed, lastPassFeed);
@@ -557,7 +557,7 @@ namespace WPS_DLL
 
                     rtlFileHandler.endPickPrnData();
 
-                    outLog(LogLevel.Trace, "TotalSend Pass : " + divArray.CurrentPass +"\r");
+                    outLog(LogLevel.Trace, "TotalSend Pass : " + passDivider.CurrentPass +"\r");
                     swatch.Stop();
                 }
                 catch (TimeoutException toe)
@@ -631,12 +631,12 @@ namespace WPS_DLL
             pmCommands += PickPmCommand(job.pmCommands, "*SF");
             pmCommands += "*FF0;";
             //PM設定に背景ドット出力はあるか？
-            string pmAnsPg = PickPmCommand(pmAns, "@BD");
-            if (pmAnsPg != "")
+            string pmAnsBd = PickPmCommand(pmAns, "@BD");
+            if (pmAnsBd != "")
             {
-                pmAnsPg = pmAnsPg.Trim(';');
-                pmAnsPg = pmAnsPg.Replace("@BD", "");
-                blankBand = int.Parse(pmAnsPg) * (nozzleResolution * cond.passPF) /
+                pmAnsBd = pmAnsBd.Trim(';');
+                pmAnsBd = pmAnsBd.Replace("@BD", "");
+                blankBand = int.Parse(pmAnsBd) * (nozzleResolution * cond.passPF) /
                     (nozzleResolution % 100 == 0 ? 7200 : 8640);
             }
             else
@@ -843,12 +843,12 @@ namespace WPS_DLL
             pmCommands += PickPmCommand(job.pmCommands, "*SF");
             pmCommands += "*FF0;";
             //PM設定に背景ドット出力はあるか？
-            string pmAnsPg = PickPmCommand(pmAns, "@BD");
-            if (pmAnsPg != "")
+            string pmAnsBd = PickPmCommand(pmAns, "@BD");
+            if (pmAnsBd != "")
             {
-                pmAnsPg = pmAnsPg.Trim(';');
-                pmAnsPg = pmAnsPg.Replace("@BD", "");
-                blankBand = int.Parse(pmAnsPg) * (nozzleResolution * cond.passPF) /
+                pmAnsBd = pmAnsBd.Trim(';');
+                pmAnsBd = pmAnsBd.Replace("@BD", "");
+                blankBand = int.Parse(pmAnsBd) * (nozzleResolution * cond.passPF) /
                     (nozzleResolution % 100 == 0 ? 7200 : 8640);
             }
             else
