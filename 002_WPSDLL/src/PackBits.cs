@@ -102,7 +102,7 @@ public static class PackBits
 
         while (bcnt < destcount)
         {
-            n = (int)((sbyte)sourcep[bcnt++]);
+            n = (sbyte)sourcep[bcnt++];
             if (n == -128)
                 continue;
             else if (n < 0)

@@ -34,7 +34,7 @@ namespace WPS_DLL
 							}
 						}
 						var cipherTextBinary = ms.ToArray();
-						return Convert.ToBase64String(cipherTextBinary).ToString();
+						return Convert.ToBase64String(cipherTextBinary);
 					}
 				}
 			}

@@ -38,7 +38,7 @@ namespace WPS_DLL
             var ip = (PmValue(pm, "*IP") ?? "").Split(',');
             dotSize = ip.Length > 1 && int.TryParse(ip[1], out int size) ? size : 1;
             bitPerPix = dotSize;
-            dotFamily = int.TryParse(PmValue(pm, "*WF"), out int family) ? family : (int?)null;
+            dotFamily = int.TryParse(PmValue(pm, "*WF"), out int family) ? family : null;
             int.TryParse(PmValue(pm, "*DN"), out direction);
 
             colorMode = RasterValue(text, @"\x1b\*r-(\d+)U") ?? 1;
@@ -60,7 +60,7 @@ namespace WPS_DLL
         private static int? RasterValue(string text, string pattern)
         {
             var match = Regex.Match(text, pattern);
-            return match.Success ? int.Parse(match.Groups[1].Value) : (int?)null;
+            return match.Success ? int.Parse(match.Groups[1].Value) : null;
         }
     }
 }

@@ -289,7 +289,7 @@ namespace WPS_DLL
             if (shift == 0) return (byte[])array.Clone();
             if (wrap) shift = shift % (array.Length * 8);
             if (shift >= (array.Length * 8)) return new byte[array.Length];
-            int octetShift = (int)(shift / 8);
+            int octetShift = shift / 8;
             var res = new byte[array.Length];
             shift = shift % 8;
             for (int i = 0; i < res.Length; i++)
@@ -312,8 +312,8 @@ namespace WPS_DLL
             if (shift == 0) return (byte[])array.Clone();
 
             int length = ((array.Length + vectorSize - 1) / vectorSize) * vectorSize;
-            int octetShift = (int)(shift / 8);
-            int bitShift = (int)(shift % 8);
+            int octetShift = shift / 8;
+            int bitShift = shift % 8;
             var res = new byte[array.Length];
             var resArray = new byte[((array.Length + vectorSize - 1) / vectorSize) * vectorSize + 1];
             Array.Copy(array, octetShift, resArray, 0, array.Length - octetShift);

@@ -253,7 +253,7 @@ namespace WPS_DLL
                     if (temp[0] == 0x2A)
                     {
                         Read(temp, 0, 1);
-                        if (temp[0] == 0x72 && temp[0] == (int)'r')
+                        if (temp[0] == 0x72)
                         {
                             byte byteChar;
                             int byteInt;

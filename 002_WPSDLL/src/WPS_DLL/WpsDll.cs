@@ -661,7 +661,7 @@ namespace WPS_DLL
                     //最初の出力は、ここで取れる分だけだが、一度読んだ分は、記録位置とあわせて保存し、後段で再利用するのでファイルからは再度取得しない。
                     int pass = nozzleCheckStep / nozzleCheckInterval * (cond.headPfOffset.Length + 1) + 1;
                     //素よみかデフォルト解像度基準で行数を作るかで変わる
-                    int finalLine = pass * (int)job.outColorMode.Value;
+                    int finalLine = pass * job.outColorMode.Value;
                     List<List<byte[]>> fileData = new List<List<byte[]>>();
                     int pickLine = 0;
                     bool lastData = false;
