@@ -49,9 +49,7 @@ namespace PelroTo {
                                 cryptoStream.Write(plainTextArray, 0, plainTextArray.Length);
                                 cryptoStream.FlushFinalBlock();
                                 //
-                                var cipherTextArray = randSalt;
-                                cipherTextArray = cipherTextArray.Concat(randVector).ToArray();
-                                cipherTextArray = cipherTextArray.Concat(memoryStream.ToArray()).ToArray();
+                                var cipherTextArray = randSalt.Concat(randVector).Concat(memoryStream.ToArray()).ToArray();
                                 //
                                 memoryStream.Close();
                                 cryptoStream.Close();

@@ -17,8 +17,7 @@ namespace WPS_DLL
             Size comSize = MonospacedBitmapFont_9.GetDrawArea(passDivCond.totalNozzle.ToString().Length + 1, 1);
             int w = comSize.Width+ nozzleStep * width * ColorMode * (passDivCond.twoMountCtrl ? 2 : 1);
             int h = passDivCond.totalNozzle + nozzleStep + comSize.Height;
-            Size size = new Size(w, h);
-            return size;
+            return new Size(w, h);
         }
         public static Size GetPattern2Size(PassDivCond passDivCond, int ColorMode, int nozzleStep, int width)
         {
@@ -26,8 +25,7 @@ namespace WPS_DLL
             Size comSize = MonospacedBitmapFont_9.GetDrawArea(passDivCond.totalNozzle.ToString().Length + 1, extent);
             int w = comSize.Width + nozzleStep * width * 2;
             int h = (passDivCond.totalNozzle + nozzleStep + comSize.Height) * ColorMode / 2;    // Color剤/2
-            Size size = new Size(w, h);
-            return size;
+            return new Size(w, h);
         }
         public static Bitmap MakeImage(int numNozzle, int totalPlane, int drawPlane, int nozzleStep, int width)
         {
@@ -78,7 +76,6 @@ namespace WPS_DLL
 
         public static void DrawOnePlane(ref Bitmap bitmap, int offsetX, int offsetY, int numNozzle, int totalPlane, int drawPlane, int nozzleStep, int width)
         {
-            int w = bitmap.Width;
             int extent = nozzleStep / 11;
             if (offsetX < 0)
                 offsetX = MonospacedBitmapFont_9.GetDrawArea(numNozzle.ToString().Length + 1, extent).Width;
@@ -99,9 +96,7 @@ namespace WPS_DLL
                 for (int no = 0; no < numNozzle; no += nozzleStep)
                     MonospacedBitmapFont_9.DrawNumber(offsetX, no + offsetY, Color.Black, no.ToString(), ref bitmap, extent);
             }
-            int w = bitmap.Width;
-            int _comment = MonospacedBitmapFont_9.GetDrawArea(numNozzle.ToString().Length + 1, extent).Width;
-            int numStart = _comment;
+            int numStart = MonospacedBitmapFont_9.GetDrawArea(numNozzle.ToString().Length + 1, extent).Width;
             for (int i = 0; i <= WpsDll.nozzleCheckStep; i++)
             {
                 int index = (numStart + i * width + plane * WpsDll.nozzleCheckStep * width);
@@ -121,7 +116,6 @@ namespace WPS_DLL
         #region pattern
         public static List<byte[]> BitmapToArray(Bitmap bitmap, bool isBlank = false)
         {
-            List<byte> buff = new List<byte>();
             List<byte[]> buff2 = new List<byte[]>();
             int lineDataLength = (bitmap.Width + 7) / 8;
             int w = lineDataLength + (8 - (lineDataLength % 8)) * ((lineDataLength % 8) is not 0 ? 1 : 0);

@@ -167,7 +167,6 @@ namespace WPS_DLL
             passData = new List<List<byte[]>>();
             int bandHeight = bandData[0].Count;
             int processBottom = headPosition + ((totalNozzle - numNgTop - 1) * passPF + 1);
-            int[] numLanes = new int[bandData.Count];
             bool isFilled = false;
             bool isFinished = false;
 
@@ -311,7 +310,6 @@ namespace WPS_DLL
         {
             if (shift == 0) return (byte[])array.Clone();
 
-            int length = ((array.Length + vectorSize - 1) / vectorSize) * vectorSize;
             int octetShift = shift / 8;
             int bitShift = shift % 8;
             var res = new byte[array.Length];

@@ -118,7 +118,7 @@ namespace WPS_DLL
         {
             int ret = -1;
             headerCommand.Clear();
-            byte[] temp = new byte[2]; ;
+            byte[] temp = new byte[2];
             byte[] tempChars = new byte[100];
             byte byteChar = 0;
             int tempIndex = 0;
@@ -480,7 +480,7 @@ namespace WPS_DLL
                     readingLine = 0;
                     ret = 0;
                 }
-                catch (Exception e) { }
+                catch (Exception) { }
             }
             return ret;
         }

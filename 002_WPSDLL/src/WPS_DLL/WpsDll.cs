@@ -8,7 +8,6 @@ using System.Text;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Diagnostics;
 using System.IO.Pipes;
 using System.Runtime.InteropServices;
 using Bitmap = System.Drawing.Bitmap;
@@ -52,9 +51,6 @@ namespace WPS_DLL
                    new AsyncCallback(SendCallback), client);
                 sendDone.WaitOne();
 
-                StateObject state = new StateObject();
-                state.workSocket = client;
-
                 client.Shutdown(SocketShutdown.Both);
                 client.Close();
             }
@@ -88,9 +84,6 @@ namespace WPS_DLL
                         client.Send(data, size, SocketFlags.Partial);
                     }
                 }
-                StateObject state = new StateObject();
-                state.workSocket = client;
-
                 client.Shutdown(SocketShutdown.Both);
                 client.Close();
             }
@@ -175,7 +168,7 @@ namespace WPS_DLL
                 // Retrieve the socket from the state object.
                 Socket client = (Socket)ar.AsyncState;
                 // Complete sending the data to the remote device.
-                int bytesSent = client.EndSend(ar);
+                client.EndSend(ar);
                 sendDone.Set();
             }
             catch (Exception ) { }
@@ -339,10 +332,8 @@ namespace WPS_DLL
 
         private static string AddCommandEnd(string pmCommand, string addCommand)
         {
-            string retval = pmCommand;
             int idx = pmCommand.IndexOf("*FF");
-            retval = pmCommand.Insert(idx, addCommand);
-            return retval;
+            return pmCommand.Insert(idx, addCommand);
         }
         
         /// <summary>
@@ -370,8 +361,7 @@ namespace WPS_DLL
             //800pix*8bit/xlで取得した実機解像度を利用する。
             string pickCommand = PickPmCommand(pmAns, "*HS");
             pmCommands += pickCommand;
-            String hsCommand = PickPmCommand(pmAns, "*HS");
-            String[] param = hsCommand.Split(',');
+            String[] param = pickCommand.Split(',');
             nozzleResolution = int.Parse(param[1].Substring(0, param[1].Length - 1));
 
             //パス幅を合わせる
@@ -413,10 +403,6 @@ namespace WPS_DLL
 
             try
             {
-                //処理開始時間、プロダクトダウンロード1　未処理　受信中のため5%に割り当て
-                Stopwatch swatch = new Stopwatch();
-                swatch.Start();
-
                 PipeStream outStream = fileStream;
                 PipeStream outStream2 = prnStream;
                 try
@@ -558,7 +544,6 @@ namespace WPS_DLL
                     rtlFileHandler.endPickPrnData();
 
                     outLog(LogLevel.Trace, "TotalSend Pass : " + passDivider.CurrentPass +"\r");
-                    swatch.Stop();
                 }
                 catch (TimeoutException toe)
                 {
@@ -609,8 +594,7 @@ namespace WPS_DLL
             //800pix*8bit/xlで取得した実機解像度を利用する。
             string pickCommand = PickPmCommand(pmAns, "*HS");
             pmCommands += pickCommand;
-            String hsCommand = PickPmCommand(pmAns, "*HS");
-            String[] param = hsCommand.Split(',');
+            String[] param = pickCommand.Split(',');
             nozzleResolution = int.Parse(param[1].Substring(0, param[1].Length - 1));
             //パス幅を合わせる
             pickCommand = PickPmCommand(pmAns, "@PG");
@@ -647,9 +631,6 @@ namespace WPS_DLL
                 ((nozzleResolution % 100 == 0 ? 7200 : 8640) / nozzleResolution);
             try
             {
-                Stopwatch swatch = new Stopwatch();
-                swatch.Start();
-
                 PipeStream outStream = fileStream;
                 PipeStream outStream2 = prnStream;
                 try
@@ -770,7 +751,6 @@ namespace WPS_DLL
                     writeFinalize(outStream, passFeed, feedRemain);
                     writeFinalize(outStream2, passFeed, feedRemain);
                     outLog(LogLevel.Trace, "TotalSend Pass : " + (finalLine + pPass2) + "\r");
-                    swatch.Stop();
                 }
                 catch (TimeoutException toe)
                 {
@@ -821,8 +801,7 @@ namespace WPS_DLL
             //800pix*8bit/xlで取得した実機解像度を利用する。
             string pickCommand = PickPmCommand(pmAns, "*HS");
             pmCommands += pickCommand;
-            String hsCommand = PickPmCommand(pmAns, "*HS");
-            String[] param = hsCommand.Split(',');
+            String[] param = pickCommand.Split(',');
             nozzleResolution = int.Parse(param[1].Substring(0, param[1].Length - 1));
             //パス幅を合わせる
             pickCommand = PickPmCommand(pmAns, "@PG");
@@ -859,9 +838,6 @@ namespace WPS_DLL
                 ((nozzleResolution % 100 == 0 ? 7200 : 8640) / nozzleResolution);
             try
             {
-                Stopwatch swatch = new Stopwatch();
-                swatch.Start();
-
                 PipeStream outStream = fileStream;
                 PipeStream outStream2 = prnStream;
                 try
@@ -1012,7 +988,6 @@ namespace WPS_DLL
                     writeFinalize(outStream, passFeed, feedRemain);
                     writeFinalize(outStream2, passFeed, feedRemain);
                     outLog(LogLevel.Trace, "TotalSend Pass : " + (finalLine + pPass2) + "\r");
-                    swatch.Stop();
                 }
                 catch (TimeoutException toe)
                 {
@@ -1273,8 +1248,7 @@ namespace WPS_DLL
                 cmds = ReplaceAddCommandTop(cmds, "*TP" + estimatePass.ToString() + ";","");
 
             int lastFeed = 0;
-            int p;
-            for (p = 0; p < passDivConds.passPF * passDivConds.passCR; p++)
+            for (int p = 0; p < passDivConds.passPF * passDivConds.passCR; p++)
                 lastFeed += passDivConds.feedTable[passDivConds.feedTable.Length - 1 - p];
             lastFeed /= (passDivConds.passPF * passDivConds.passCR);
             lastFeed = lastFeed * passDivConds.moeResolution / (passDivConds.passPF * passDivConds.nozzleResolution);
@@ -1515,7 +1489,6 @@ namespace WPS_DLL
             WpsErrorCode retval = WpsErrorCode.WPS_ERROR_NONE;
             pWriteLog = writeLog;
             pStatusReportCallBack = func;
-            baseDirectory = "";
             baseDirectory = Marshal.PtrToStringAuto(settingDirectory);
             string logString = string.Format("{0}:Base={1},Log={2},Status={3}",
                 MethodBase.GetCurrentMethod().Name, baseDirectory,
