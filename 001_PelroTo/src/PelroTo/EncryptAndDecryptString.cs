@@ -74,11 +74,11 @@ namespace PelroTo {
             var cipherTextArray = Convert.FromBase64String(encryptedText);
             //Get the complete stream of bytes that represent:
             //Get the random Salt.
-            var randSalt = cipherTextArray.Take(256 / 8).ToArray();
+            var randSalt = cipherTextArray.Take(m_keySize / 8).ToArray();
             //Get the random Vector
-            var randVector = cipherTextArray.Skip(256 / 8).Take(256 / 8).ToArray();
+            var randVector = cipherTextArray.Skip(m_keySize / 8).Take(m_keySize / 8).ToArray();
             //Get the actual cipher text.
-            var actualCipherTextArray = cipherTextArray.Skip((256 / 8) * 2).Take(cipherTextArray.Length - ((256 / 8) * 2)).ToArray();
+            var actualCipherTextArray = cipherTextArray.Skip((m_keySize / 8) * 2).Take(cipherTextArray.Length - ((m_keySize / 8) * 2)).ToArray();
 
             using(var derivedKey = new Rfc2898DeriveBytes(m_passwordKey, randSalt, m_totalIteration)) {
 

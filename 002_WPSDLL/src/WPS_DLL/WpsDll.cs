@@ -1153,7 +1153,7 @@ namespace WPS_DLL
             //既知オプションと追加オプションを整理　起動時なので個数チェックは行わない
             //決められた文字以外でオプションを開始し、この関数以外の命令が来た場合は次のオプションをさがすのみ
             //--の形をしたオプション以外は現在全く使用しないが、のちに追加された時用に追加
-            List<string> knownCommands = new List<string>() { "--model", "--settings-file", "--progress-lines", "--abort-notification-file", "--ngNozzle", OutFile, "--onePass", PmAns, "--planeSelection" };
+            List<string> knownCommands = new List<string>() { "--model", "--settings-file", "--progress-lines", Abort, "--ngNozzle", OutFile, "--onePass", PmAns, "--planeSelection" };
             commandOptions.Clear();
             for (int param = 0; param < args.Length; param++)
             {
@@ -1439,7 +1439,7 @@ namespace WPS_DLL
             WPS_ERROR_NONE = 0,
             WPS_ERROR_INITIALIZE = errorCode,
             WPS_ERROR_CONFIGFILE = errorCode * 2,   //設定ファイル取得失敗・アクセス不可
-            WPS_ERROR_EFFECT = errorCode + errorCode * 2,
+            WPS_ERROR_EFFECT = errorCode * 3,
             WPS_ERROR_NOPQ = errorCode * 4,
             WPS_ERROR_PIPE = errorCode * 5,
             WPS_ERROR_OPTION = errorCode * 6,
