@@ -16,7 +16,7 @@ using Xunit;
 namespace WPS_DLL.Tests
 {
     /// <summary>
-    /// The jobs W1-W9 run through the example host, which joins WpsDll's calls as a print host does
+    /// The jobs run through the example host, which joins WpsDll's calls as a print host does
     /// </summary>
     public class HostJobTests
     {
