@@ -74,7 +74,7 @@ namespace WPS_DLL
                 //読み込むバイト数
                 int count = BufMax - dataBuf.Count;
                 int readCount = prnFileStream.BaseStream.Read(readData, 0, count);
-                if (readCount == 0 && count > 0)
+                if (readCount == 0)
                     throw new IOException("Stream is dis connected.");
                 if (readCount < count && WpsDll.ByteSearch(readData.Take(readCount).ToArray(), new byte[] { 27, 42, 114, 67 }, 0) >= 0)
                     endFile = true;
